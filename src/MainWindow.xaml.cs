@@ -392,7 +392,7 @@ public partial class MainWindow : Window
             var pulled = await _api.PullProgressAsync().ConfigureAwait(true);
             await Dispatcher.InvokeAsync(() =>
             {
-                _progress = pulled.HasValue ? pulled.Value.Progress : Store.Progress;
+                _progress = pulled.HasValue ? pulled.Value.progress : Store.Progress;
                 if (!_engine.Running) FillToolbar();
             });
         }
