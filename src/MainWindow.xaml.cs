@@ -188,7 +188,7 @@ public partial class MainWindow : Window
         {
             using var http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(8) };
             http.DefaultRequestHeaders.UserAgent.ParseAdd("TorneNex/1.1");
-            var r = await http.GetAsync("https://www.typing-course.example/api/app/catalog.php");
+            var r = await http.GetAsync(ApiClient.BaseUrl + "/catalog.php");
             SetOnline(r.IsSuccessStatusCode);
         }
         catch { SetOnline(false); }

@@ -18,8 +18,12 @@ public class ApiClient
 {
     /// <summary>
     /// Every endpoint path is appended directly to this string, so paths must start with a slash.
+    /// The environment variable TORNENEX_API_URL, when set, takes the place of the written address.
     /// </summary>
-    public const string BaseUrl = "https://www.ornekakademi.example/api/app";
+    public static string BaseUrl =>
+        Environment.GetEnvironmentVariable("TORNENEX_API_URL") is { Length: > 0 } url
+            ? url
+            : "https://www.ornekakademi.example/api/app";
 
     // Tek paylaşılan istemci — bağlantı havuzu (keep-alive) ile her istek hızlı.
     private static readonly HttpClient Http = CreateHttp();
