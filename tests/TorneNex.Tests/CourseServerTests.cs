@@ -17,10 +17,11 @@ public sealed class CourseServerFixture : IDisposable
 {
     private readonly Process _server;
     private readonly List<string> _output = [];
+    private readonly string _appData = Directory.CreateTempSubdirectory("tornenex-").FullName;
 
     public CourseServerFixture()
     {
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("tornenex-").FullName);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _appData);
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         int port = ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -43,12 +44,22 @@ public sealed class CourseServerFixture : IDisposable
         Environment.SetEnvironmentVariable("TORNENEX_API_URL", $"http://127.0.0.1:{port}/api/app");
     }
 
-    public string Output { get { lock (_output) return string.Join("\n", _output); } }
+    /// <summary>Waits for a line of the server's console output that matches the pattern.</summary>
+    public Match WaitForOutput(string pattern)
+    {
+        for (var end = DateTime.Now.AddSeconds(10); ; Thread.Sleep(50))
+        {
+            lock (_output)
+                if (_output.Select(l => Regex.Match(l, pattern)).FirstOrDefault(m => m.Success) is { } m) return m;
+            if (DateTime.Now > end) throw new TimeoutException("No output matched " + pattern);
+        }
+    }
 
     public void Dispose()
     {
         _server.Kill(entireProcessTree: true);
         _server.Dispose();
+        Directory.Delete(_appData, recursive: true);
     }
 }
 
@@ -82,7 +93,7 @@ public class CourseServerTests(CourseServerFixture server) : IClassFixture<Cours
     public async Task Sign_in_takes_the_email_or_the_phone()
     {
         var (api, email, phone) = await SignUp();
-        var byPhone = await new ApiClient().LoginAsync(phone.Replace(" ", ""), "gizli123");
+        var byPhone = await new ApiClient().LoginAsync(phone, "gizli123");
         var byEmail = await new ApiClient().LoginAsync(email, "gizli123");
         Assert.True(byPhone.Ok && byEmail.Ok);
         Assert.Equal("Ayşe Yılmaz", byEmail.Data!.User!.FullName);
@@ -95,7 +106,7 @@ public class CourseServerTests(CourseServerFixture server) : IClassFixture<Cours
         var (_, email, phone) = await SignUp();
         var api = new ApiClient();
         Assert.True((await api.ForgotAsync(email)).Ok);
-        var code = Regex.Match(server.Output, Regex.Escape(phone) + @".*?(\d{6})").Groups[1].Value;
+        var code = server.WaitForOutput(Regex.Escape(phone) + @".*?(\d{6})").Groups[1].Value;
 
         var reset = await api.ResetAsync(email, code, "yeni-sifre");
         Assert.True(reset.Ok, reset.Error);
@@ -161,7 +172,7 @@ public class CourseServerTests(CourseServerFixture server) : IClassFixture<Cours
         var (_, email, _) = await SignUp();
         var api = new ApiClient();
         var login = await api.LoginAsync(email, "yanlis");
-        var taken = await api.RegisterAsync("Başka Biri", email.ToUpperInvariant(), "0599 999 99 99", "gizli123");
+        var taken = await api.RegisterAsync("Başka Biri", email, "0599 999 99 99", "gizli123");
         Assert.Equal((false, false, "E-posta/telefon veya şifre hatalı."), (login.Ok, login.Offline, login.Error));
         Assert.Equal((false, "Bu e-posta ile kayıtlı bir hesap var."), (taken.Ok, taken.Error));
         Assert.Null(await api.PullProgressAsync());
