@@ -22,11 +22,7 @@ public sealed class CourseServerFixture : IDisposable
     public CourseServerFixture()
     {
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _appData);
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-
+        int port = FreePort();
         var dll = typeof(CourseServerFixture).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
             .Single(a => a.Key == "CourseServer").Value!;
         var ready = new TaskCompletionSource();
@@ -42,6 +38,16 @@ public sealed class CourseServerFixture : IDisposable
         _server.BeginOutputReadLine();
         if (!ready.Task.Wait(TimeSpan.FromSeconds(60))) throw new TimeoutException("The course server did not start.");
         Environment.SetEnvironmentVariable("TORNENEX_API_URL", $"http://127.0.0.1:{port}/api/app");
+    }
+
+    /// <summary>A loopback port that nothing listens on.</summary>
+    public static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
     }
 
     /// <summary>Waits for a line of the server's console output that matches the pattern.</summary>
@@ -182,11 +188,7 @@ public class CourseServerTests(CourseServerFixture server) : IClassFixture<Cours
     public async Task An_unreachable_server_gives_offline_with_its_message()
     {
         var url = Environment.GetEnvironmentVariable("TORNENEX_API_URL");
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int closed = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        Environment.SetEnvironmentVariable("TORNENEX_API_URL", $"http://127.0.0.1:{closed}/api/app");
+        Environment.SetEnvironmentVariable("TORNENEX_API_URL", $"http://127.0.0.1:{CourseServerFixture.FreePort()}/api/app");
         try
         {
             var r = await new ApiClient().LoginAsync("ali@ornek.com", "gizli123");
