@@ -18,7 +18,8 @@ public class TypingEngine
     /// <summary>Parallel to Words: Done[i] is the result of Words[i] once it is committed.</summary>
     public List<WordResult> Done { get; } = [];
     public DateTime? StartedAt { get; private set; }
-    public bool Running { get; private set; }
+    /// <summary>From the first keystroke until Stop.</summary>
+    public bool Running => StartedAt != null && _stoppedAt == null;
     private DateTime? _stoppedAt;
 
     public void Load(IEnumerable<string> words)
@@ -29,7 +30,6 @@ public class TypingEngine
         Done.Clear();
         StartedAt = null;
         _stoppedAt = null;
-        Running = false;
     }
 
     public void LoadText(string text) =>
@@ -42,7 +42,7 @@ public class TypingEngine
     public void SetCurrent(string text)
     {
         if (_stoppedAt != null || WordIndex >= Words.Count) return;
-        if (StartedAt == null) { StartedAt = DateTime.Now; Running = true; }
+        StartedAt ??= DateTime.Now;
         CurrentTyped = text;
     }
 
@@ -64,11 +64,7 @@ public class TypingEngine
         if (CurrentTyped.Length > 0) SetCurrent(CurrentTyped[..^1]);
     }
 
-    public void Stop()
-    {
-        _stoppedAt ??= DateTime.Now;
-        Running = false;
-    }
+    public void Stop() => _stoppedAt ??= DateTime.Now;
 
     public TypingStats Stats()
     {
