@@ -21,6 +21,8 @@ public class TypingEngine
     /// <summary>From the first keystroke until Stop.</summary>
     public bool Running => StartedAt != null && _stoppedAt == null;
     private DateTime? _stoppedAt;
+    /// <summary>Typing is taken until Stop, and while a word is left.</summary>
+    private bool Open => _stoppedAt == null && WordIndex < Words.Count;
 
     public void Load(IEnumerable<string> words)
     {
@@ -41,7 +43,7 @@ public class TypingEngine
     /// </summary>
     public void SetCurrent(string text)
     {
-        if (_stoppedAt != null || WordIndex >= Words.Count) return;
+        if (!Open) return;
         StartedAt ??= DateTime.Now;
         CurrentTyped = text;
     }
@@ -52,7 +54,7 @@ public class TypingEngine
     public void TypeChar(string text)
     {
         if (text != " ") { SetCurrent(CurrentTyped + text); return; }
-        if (_stoppedAt != null || WordIndex >= Words.Count || CurrentTyped.Length == 0) return;
+        if (!Open || CurrentTyped.Length == 0) return;
         Done.Add(new WordResult(CurrentTyped == Words[WordIndex]));
         WordIndex++;
         CurrentTyped = "";
