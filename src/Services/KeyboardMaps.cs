@@ -41,7 +41,7 @@ public static class KeyboardMaps
         ["ı"] = "rm", ["k"] = "rm", ["ö"] = "rm",
         ["o"] = "rr", ["l"] = "rr", ["ç"] = "rr",
         ["p"] = "rp", ["ğ"] = "rp", ["ü"] = "rp", ["ş"] = "rp", ["i"] = "rp",
-        ["."] = "rr",
+        ["."] = "rp",
     };
 
     public static readonly Dictionary<string, string> FingerF = new()
