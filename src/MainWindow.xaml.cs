@@ -409,7 +409,7 @@ public partial class MainWindow : Window
     {
         _filling = true;
 
-        var prevTool = (CmbCategory.SelectedItem as ComboBoxItem)?.Tag as string;
+        var prevCategory = (CmbCategory.SelectedItem as ComboBoxItem)?.Tag as string;
         CmbCategory.Items.Clear();
         if (_catalog?.Categories != null)
         {
@@ -419,7 +419,7 @@ public partial class MainWindow : Window
                 CmbCategory.Items.Add(ci);
                 // The first load has no previous tag, so kelime_200 is preselected when the
                 // catalog has it.
-                if (kv.Key == (prevTool ?? "kelime_200")) ci.IsSelected = true;
+                if (kv.Key == (prevCategory ?? "kelime_200")) ci.IsSelected = true;
             }
         }
         if (CmbCategory.SelectedIndex < 0 && CmbCategory.Items.Count > 0) CmbCategory.SelectedIndex = 0;
