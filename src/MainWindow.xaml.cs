@@ -519,7 +519,7 @@ public partial class MainWindow : Window
                 Text = text,
                 FontWeight = FontWeights.Bold,
                 FontSize = 12,
-                Foreground = on ? Brushes.White : done ? OkFg : Ink,
+                Foreground = on ? White : done ? OkFg : Ink,
             }
         };
         b.MouseLeftButtonDown += (_, e) =>
@@ -1535,7 +1535,7 @@ public partial class MainWindow : Window
             bool ok = row.Wpm >= 20 || row.Accuracy >= 90;
             var card = new Border
             {
-                Background = ok ? PassBg : Brushes.White,
+                Background = ok ? PassBg : White,
                 BorderBrush = KeyBd,
                 BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(12),
