@@ -294,7 +294,7 @@ public partial class MainWindow : Window
         var pass = TxtPass.Password;
         // The login call runs on the thread pool; the outer await resumes on the UI thread before
         // HandleAuth touches controls.
-        var r = await Task.Run(async () => await _api.LoginAsync(login, pass).ConfigureAwait(false));
+        var r = await Task.Run(() => _api.LoginAsync(login, pass));
         await HandleAuth(r);
     }
 
@@ -314,7 +314,7 @@ public partial class MainWindow : Window
         TxtAuthMsg.Text = "Kayıt gönderiliyor…";
         // The value sent is the phone text as typed, only trimmed.
         var phoneRaw = RegPhone.Text.Trim();
-        var r = await Task.Run(async () => await _api.RegisterAsync(name, email, phoneRaw, pass).ConfigureAwait(false));
+        var r = await Task.Run(() => _api.RegisterAsync(name, email, phoneRaw, pass));
         await HandleAuth(r);
     }
 
