@@ -38,7 +38,7 @@ public partial class App : Application
     {
         try
         {
-            var path = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 "TorneNex", "error.log");
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             // Each entry is the local time, the exception text and a blank line; a failure while

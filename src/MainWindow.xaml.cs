@@ -446,7 +446,7 @@ public partial class MainWindow : Window
         ApplyModeChrome();
         // _filling is cleared at Background priority, after the dispatcher's higher-priority work,
         // so selection events caused by the refill still see it set and do not restart a run.
-        Dispatcher.BeginInvoke(() => _filling = false, System.Windows.Threading.DispatcherPriority.Background);
+        Dispatcher.BeginInvoke(() => _filling = false, DispatcherPriority.Background);
     }
 
     /// <summary>
@@ -969,7 +969,7 @@ public partial class MainWindow : Window
         RefreshHud();
         HighlightNextKey();
         _timer.Start();
-        Dispatcher.BeginInvoke(new Action(FocusTyping), System.Windows.Threading.DispatcherPriority.Input);
+        Dispatcher.BeginInvoke(new Action(FocusTyping), DispatcherPriority.Input);
     }
 
     // -------------------------------------------------------------------
@@ -1115,7 +1115,7 @@ public partial class MainWindow : Window
     /// </summary>
     private void DecorateCaret(Run run)
     {
-        var pen = new System.Windows.Media.Pen(_caretOn ? RedBd : Brushes.Transparent, 2.4);
+        var pen = new Pen(_caretOn ? RedBd : Brushes.Transparent, 2.4);
         var caret = new TextDecoration(TextDecorationLocation.Underline, pen, 1, TextDecorationUnit.Pixel, TextDecorationUnit.Pixel);
         run.TextDecorations = new TextDecorationCollection { caret };
     }
